@@ -35,6 +35,12 @@ namespace M2Launcher
             {
                 Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             }
+            catch (Exception) when (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Mono (Debian) ne passe pas l'adresse a xdg-open : on l'appelle nous-memes.
+                try { Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false }); }
+                catch (Exception) { /* navigateur absent */ }
+            }
             catch (Exception) { /* navigateur absent */ }
         }
     }
