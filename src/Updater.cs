@@ -91,11 +91,12 @@ namespace M2Launcher
 			var state = new Dictionary<string, string[]>();
 			var todo = new List<ManifestFile>();
 			_done = 0;
-			_total = m.Files.Where(f => File.Exists(Local(f))).Sum(f => new FileInfo(Local(f)).Length);
-			foreach (ManifestFile f in m.Files) {
-				string local = Local(f);
-				if (!File.Exists(local)) { todo.Add(f); continue; }
-				var fi = new FileInfo(local);
+			FileInfo[] infos = m.Files.Select(f => new FileInfo(Local(f))).ToArray();
+			_total = infos.Where(fi => fi.Exists).Sum(fi => fi.Length);
+			for (int i = 0; i < infos.Length; i++) {
+				ManifestFile f = m.Files[i];
+				FileInfo fi = infos[i];
+				if (!fi.Exists) { todo.Add(f); continue; }
 				string[] seen = Stamp(fi, null), before;
 				//Même taille et même date qu’à la dernière passe : l’empreinte notée suffit.
 				if (!forceRehash && last.TryGetValue(f.Path, out before)
@@ -104,7 +105,7 @@ namespace M2Launcher
 					_done += fi.Length;
 					OnFile(f.Path, fi.Length, fi.Length);
 					OnProgress(_done, _total, f.Path);
-				} else seen[2] = Sha256(local, f.Path, fi.Length);
+				} else seen[2] = Sha256(fi.FullName, f.Path, fi.Length);
 				state[f.Path] = seen;
 				if (!string.Equals(seen[2], f.Hash, StringComparison.OrdinalIgnoreCase)) todo.Add(f);
 			}
