@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -120,8 +119,7 @@ namespace M2Launcher
 
 			OnPhase(UpdatePhase.Installing);
 			OnStatus("Installation des fichiers…");
-			Assembly entry = Assembly.GetEntryAssembly();
-			string self = entry != null ? Path.GetFullPath(entry.Location) : null;
+			string self = Path.GetFullPath(typeof(Updater).Assembly.Location);
 			bool restart = false;
 			_done = 0;
 			foreach (ManifestFile f in todo) {
