@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace M2Launcher.Tests
@@ -22,15 +23,22 @@ namespace M2Launcher.Tests
 		}
 
 		[Fact]
-		public void MainWindowDownloadsAnEmptyFolderThenFindsNothingToDo()
+		public void MainWindowDownloadsAnEmptyFolderPlaysThenFindsNothingToDo()
 		{
 			using (new Stub()) {
-				string dir = Stub.TempDir();
+				string dir = Stub.TempDir(), log = Path.Combine(Stub.TempDir(), "stub.log");
+				Environment.SetEnvironmentVariable("STUB_LOG", log);
 				using (var form = new Evsaria2Form(dir)) {
 					form.Show();
 					Stub.Pump(() => Status(form) == "Le jeu est à jour.");
 					Assert.Equal("Le jeu est à jour.", Status(form));
+					//Entrée joue : le client part du dossier du jeu, le launcher se ferme.
+					typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
+						.Invoke(form, new object[] { new KeyEventArgs(Keys.Return) });
+					Stub.Pump(() => File.Exists(log));
+					Assert.True(form.IsDisposed);
 				}
+				Assert.Equal("metin2client.exe " + dir + "\n", File.ReadAllText(log));
 				foreach (string f in new[] { "config.cfg", "metin2client.exe", "pack/locale.txt", "pack/world.dat" })
 					AssertSameAsServer(dir, f);
 				Assert.Equal(Updater.Outcome.UpToDate, new Updater(dir).Run(false));
