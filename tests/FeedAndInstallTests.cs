@@ -1,4 +1,8 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 namespace M2Launcher.Tests
@@ -16,6 +20,32 @@ namespace M2Launcher.Tests
 				Assert.True(FeedData.IsDiscord(d.Discord));
 				using (var thumb = FeedData.FetchThumb(d.Cards[0].Thumb, 180, 64))
 					Assert.Equal(new System.Drawing.Size(180, 64), thumb.Size);
+			}
+		}
+
+		[Fact]
+		public void MainWindowHandsTheFeedsAddressesToTheBrowserAndTheGameFolderToExplorer()
+		{
+			using (new Stub()) {
+				string dir = Stub.TempDir(), log = Path.Combine(Stub.TempDir(), "stub.log");
+				Environment.SetEnvironmentVariable("STUB_LOG", log);
+				Environment.SetEnvironmentVariable("PATH", Stub.Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+				var hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+				using (var form = new Evsaria2Form(dir)) {
+					form.Show();
+					Stub.Pump(() => typeof(Evsaria2Form).GetField("_feed", hidden).GetValue(form) != null);
+					MethodInfo activate = typeof(Evsaria2Form).GetMethod("Activate", hidden, null, new[] { typeof(int) }, null);
+					foreach (Hot h in new[] { Hot.Card1, Hot.Promo, Hot.AllNews, Hot.Site, Hot.Discord })
+						activate.Invoke(form, new object[] { (int)h });
+					var menu = (ContextMenuStrip)typeof(Evsaria2Form).GetField("_menu", hidden).GetValue(form);
+					menu.Items[1].PerformClick();
+					Stub.Pump(() => File.Exists(log) && File.ReadAllLines(log).Length == 6);
+				}
+				//Les stand-ins tournent en parallèle : l’ordre des lignes ne compte pas.
+				Assert.Equal(new[] {
+					"xdg-open https://launcher-site.example/news/patch-1-4", "xdg-open https://launcher-site.example/events/hiver",
+					"xdg-open https://launcher-site.example/news", "xdg-open https://launcher-site.example/",
+					"xdg-open https://discord.gg/evsaria2", "explorer.exe " + dir }.OrderBy(l => l), File.ReadAllLines(log).OrderBy(l => l));
 			}
 		}
 
