@@ -30,14 +30,13 @@ namespace M2Launcher.Tests
 				string dir = Stub.TempDir(), log = Path.Combine(Stub.TempDir(), "stub.log");
 				Environment.SetEnvironmentVariable("STUB_LOG", log);
 				Environment.SetEnvironmentVariable("PATH", Stub.Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
-				var hidden = BindingFlags.NonPublic | BindingFlags.Instance;
 				using (var form = new Evsaria2Form(dir)) {
 					form.Show();
-					Stub.Pump(() => typeof(Evsaria2Form).GetField("_feed", hidden).GetValue(form) != null);
-					MethodInfo activate = typeof(Evsaria2Form).GetMethod("Activate", hidden, null, new[] { typeof(int) }, null);
+					Stub.Pump(() => typeof(Evsaria2Form).GetField("_feed", WindowTests.Hidden).GetValue(form) != null);
+					MethodInfo activate = typeof(Evsaria2Form).GetMethod("Activate", WindowTests.Hidden, null, new[] { typeof(int) }, null);
 					foreach (Hot h in new[] { Hot.Card1, Hot.Promo, Hot.AllNews, Hot.Site, Hot.Discord })
 						activate.Invoke(form, new object[] { (int)h });
-					var menu = (ContextMenuStrip)typeof(Evsaria2Form).GetField("_menu", hidden).GetValue(form);
+					var menu = (ContextMenuStrip)typeof(Evsaria2Form).GetField("_menu", WindowTests.Hidden).GetValue(form);
 					menu.Items[1].PerformClick();
 					Stub.Pump(() => File.Exists(log) && File.ReadAllLines(log).Length == 6);
 				}

@@ -14,7 +14,7 @@ namespace M2Launcher.Tests
 
 		static string Status(Evsaria2Form f)
 		{
-			return (string)typeof(Evsaria2Form).GetField("_status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+			return (string)typeof(Evsaria2Form).GetField("_status", WindowTests.Hidden).GetValue(f);
 		}
 
 		static void AssertSameAsServer(string dir, string path)
@@ -33,8 +33,7 @@ namespace M2Launcher.Tests
 					Stub.Pump(() => Status(form) == "Le jeu est à jour.");
 					Assert.Equal("Le jeu est à jour.", Status(form));
 					//Entrée joue : le client part du dossier du jeu, le launcher se ferme.
-					typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)
-						.Invoke(form, new object[] { new KeyEventArgs(Keys.Return) });
+					WindowTests.Key(form, Keys.Return);
 					Stub.Pump(() => File.Exists(log));
 					Assert.True(form.IsDisposed);
 				}

@@ -8,7 +8,7 @@ namespace M2Launcher.Tests
 {
 	public class WindowTests
 	{
-		const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+		internal const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
 
 		/// <summary>Opens a KDialog and, once it shows, does act on it.</summary>
 		static int ShowAnd(Action<Form> act, params string[] buttons)
@@ -39,7 +39,7 @@ namespace M2Launcher.Tests
 			Mouse(f, "OnMouseUp", x, y);
 		}
 
-		static void Key(Form f, Keys k)
+		internal static void Key(Form f, Keys k)
 		{
 			typeof(Control).GetMethod("OnKeyDown", Hidden).Invoke(f, new object[] { new KeyEventArgs(k) });
 		}
