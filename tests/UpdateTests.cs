@@ -34,7 +34,7 @@ namespace M2Launcher.Tests
 					Assert.Equal("Le jeu est à jour.", Status(form));
 					//Entrée joue : le client part du dossier du jeu, le launcher se ferme.
 					WindowTests.Key(form, Keys.Return);
-					Stub.Pump(() => File.Exists(log));
+					Stub.Pump(() => File.Exists(log) && File.ReadAllText(log).EndsWith("\n")); //la ligne entière, pas le fichier vide
 					Assert.True(form.IsDisposed);
 				}
 				Assert.Equal("metin2client.exe " + dir + "\n", File.ReadAllText(log));
