@@ -57,7 +57,7 @@ namespace M2Launcher
 
 		/// <param name="gameDir">Dossier où le jeu est installé.</param>
 		public Evsaria2Form(string gameDir)
-			: base(1068, 620, null)
+			: base(UiLayout.Width, UiLayout.Height, null)
 		{
 			_gameDir = gameDir;
 			_shownDir = gameDir;
