@@ -459,7 +459,7 @@ namespace M2Launcher
 				         ? _feed.PromoUrl : "/");
 				break;
 			case Hot.Card1: case Hot.Card2: case Hot.Card3: //le lien de chaque carte, repli la liste des news
-				int i = (int)h - (int)Hot.Card1;
+				int i = h - Hot.Card1;
 				OpenSite(_feed != null && i < _feed.Cards.Count ? _feed.Cards[i].Url : "/news");
 				break;
 			case Hot.AllNews: //la liste des news
@@ -529,11 +529,10 @@ namespace M2Launcher
 				// on the UI thread only.
 				if (data == null) return;
 				foreach (FeedCard card in data.Cards) { //vignettes en ordre
-					FeedCard c = card;
 					// The size is 180 × 64, the card width minus its one-pixel border on each
 					// side, which matches the thumbnail rectangle in DrawCards.
-					Bitmap img = FeedData.FetchThumb(c.Thumb, CardBox[0].Width - 2, ThumbH);
-					if (img != null) Ui(() => { c.Image = img; Present(); });
+					Bitmap img = FeedData.FetchThumb(card.Thumb, CardBox[0].Width - 2, ThumbH);
+					if (img != null) Ui(() => { card.Image = img; Present(); });
 				}
 			}) { IsBackground = true }.Start();
 		}
