@@ -86,7 +86,7 @@ namespace M2Launcher
         protected override void Render(Graphics g)
         {
             Scale(g);
-            DrawImg(g, "dlg_frame", new Rectangle(0, 0, UiLayout.DlgFrame.Width, UiLayout.DlgFrame.Height));
+            DrawImg(g, "dlg_frame", UiLayout.DlgFrame);
 
             DrawSmall(g, SlotClose, "ic_close", HClose,
                 Shift(UiLayout.IcClose, UiLayout.SbClose, SlotClose), Shift(UiLayout.IcCloseHover, UiLayout.SbClose, SlotClose));
@@ -130,7 +130,7 @@ namespace M2Launcher
         protected override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
-            /// Entree = premier bouton, Echap = -1.
+            // Entree = premier bouton, Echap = -1.
             if (e.KeyCode == Keys.Return) { _result = 0; Close(); }
             else if (e.KeyCode == Keys.Escape) { _result = -1; Close(); }
         }
