@@ -209,7 +209,7 @@ namespace M2Launcher
             DrawCheck(g, Check2, _startMenu, HStartMenu, "Ajouter Evsaria2 au menu Démarrer");
 
             var bodyL = UiLayout.TxtBar1Left;
-            var bodyR = UiLayout.TxtBar2Left;
+            var footL = UiLayout.TxtBar2Left;
             // An Install.Run failure wins over the resolve error. At most two lines of 590 px are
             // shown, 22 px apart.
             var err = _runError ?? _t.Error;
@@ -227,8 +227,8 @@ namespace M2Launcher
 
             var foot = "Pour désinstaller : supprime simplement le dossier du jeu.";
             if (_version > 0)
-                Parts(g, _f13, bodyR.X, bodyR.Y + 12, false, P(foot + "   ·   Version ", CLabel), P(_version.ToString(), CValue));
-            else Draw(g, foot, _f13, CLabel, bodyR.X, bodyR.Y + 12);
+                Parts(g, _f13, footL.X, footL.Y + 12, false, P(foot + "   ·   Version ", CLabel), P(_version.ToString(), CValue));
+            else Draw(g, foot, _f13, CLabel, footL.X, footL.Y + 12);
 
             if (CanInstall)
             {
@@ -315,11 +315,11 @@ namespace M2Launcher
                     {
                         // The picker opens at Final when it is known. Cancelling (null) keeps the
                         // current target and any previous error.
-                        var open = FolderPicker.Pick(Handle, _t.Final ?? _t.Chosen, "Choisis où installer Evsaria2");
-                        if (open != null)
+                        var picked = FolderPicker.Pick(Handle, _t.Final ?? _t.Chosen, "Choisis où installer Evsaria2");
+                        if (picked != null)
                         {
                             _runError = null;
-                            _t = Install.Resolve(open, _required);
+                            _t = Install.Resolve(picked, _required);
                         }
                         Present();
                         break;
